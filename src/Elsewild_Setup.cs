@@ -170,11 +170,12 @@ namespace Elsewild
         public static string StartMenu { get { return App.Test ? Path.Combine(App.Dir, "_test", "Programs") : Environment.GetFolderPath(Environment.SpecialFolder.Programs); } }
 
         // through WScript.Shell over COM, so the one build handles
-        // 32 and 64 bit alike
+        // 32 and 64 bit alike; where there is no COM (Mono), through the WScript assembly
         public static void Shortcut(string folder, string dir)
         {
             Directory.CreateDirectory(folder);
-            Type t = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(t);
+            Type t; try { t = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { t = Type.GetType("WScript.Shell, WScript", true); }
+            object shell = Activator.CreateInstance(t);
             object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { Path.Combine(folder, "Elsewild.lnk") });
             Type lt = link.GetType();
             lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Path.Combine(dir, App.ExeName) });

@@ -78,12 +78,13 @@ internal partial class Win {
 
     // Full path of a listed file, or null when it does not lie inside the folder.
     private static string Under(string dir, string p) {
-        // The trailing backslash keeps a sibling such as ...\Elsewild2 from passing the prefix
-        // test for ...\Elsewild. An empty dir means the current folder. Paths that do not resolve,
-        // or that climb out with "..", give null.
-        string root = Path.GetFullPath(string.IsNullOrEmpty(dir) ? "." : dir).TrimEnd('\\') + "\\";
+        // The trailing separator (Path.DirectorySeparatorChar, '\\' on Windows) keeps a sibling such
+        // as ...\Elsewild2 from passing the prefix test for ...\Elsewild. An empty dir means the current
+        // folder. Paths that do not resolve, or that climb out with "..", give null.
+        char sep = Path.DirectorySeparatorChar;
+        string root = Path.GetFullPath(string.IsNullOrEmpty(dir) ? "." : dir).TrimEnd(sep) + sep;
         string full;
-        try { full = Path.GetFullPath(Path.Combine(root, p.Replace('/', '\\'))); } catch { return null; }
+        try { full = Path.GetFullPath(Path.Combine(root, p.Replace('/', sep))); } catch { return null; }
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
     }
 
