@@ -191,14 +191,18 @@ namespace Elsewild
             foreach (string r in roots) try { File.Delete(Path.Combine(r, "Elsewild.lnk")); } catch {}
         }
 
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
+
         // is @dir's game running, not counting the process passed in /pid
         public static bool Running(string dir)
         {
             // Compared on the full lowercased path, so a copy of the game run from elsewhere is
-            // not counted.
+            // not counted. The path comes from QueryFullProcessImageName, which a 32-bit setup can
+            // ask of the 64-bit game; MainModule throws there.
             string want = Path.GetFullPath(Path.Combine(dir, App.ExeName)).ToLowerInvariant();
             foreach (Process p in Process.GetProcessesByName("Elsewild"))
-                try { if (p.Id != App.Pid && p.MainModule.FileName.ToLowerInvariant() == want) return true; } catch {}
+                try { StringBuilder name = new StringBuilder(1024); int size = name.Capacity; if (p.Id != App.Pid && QueryFullProcessImageName(p.Handle, 0, name, ref size) && name.ToString().ToLowerInvariant() == want) return true; } catch {}
             return false;
         }
     }
