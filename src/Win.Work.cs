@@ -14,7 +14,7 @@ internal partial class Win {
     /// <summary>
     /// Only the previously installed version, which the welcome text compares with the manifest.
     /// </summary>
-    private class Installed0 { public string version; }
+    private class PreviousInstall { public string version; }
 
     // ---------------- work
 

@@ -64,7 +64,7 @@ internal partial class Win : Form {
     private long doneB, needB;
     private float shown;
     private volatile bool workDone;
-    private Installed0 had;
+    private PreviousInstall had;
 
     public Win() {
         small = App.Mode == "apply";
@@ -122,7 +122,7 @@ internal partial class Win : Form {
             new Thread(ApplyWork) { IsBackground = true }.Start();
         } else {
             var m = Installed.Read(App.Dir);
-            if (m != null) had = new Installed0 { version = m.version };
+            if (m != null) had = new PreviousInstall { version = m.version };
             Go("welcome", first: true);
             new Thread(LoadManifest) { IsBackground = true }.Start();
         }
