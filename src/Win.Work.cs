@@ -218,8 +218,8 @@ internal partial class Win {
             Process.Start(new ProcessStartInfo(Path.Combine(dir, "Elsewild.exe"), App.Args)
                 { WorkingDirectory = dir, UseShellExecute = false });
         } catch (Exception e) { App.Log("restart: " + e.Message); }
-        // Close2 changes form state, so it runs on the UI thread.
-        BeginInvoke((Action)Close2);
+        // FadeOut changes form state, so it runs on the UI thread.
+        BeginInvoke((Action)FadeOut);
     }
 
     private void RemoveWork() {

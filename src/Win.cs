@@ -33,7 +33,7 @@ internal partial class Win : Form {
     private double pageT;
     private readonly Stopwatch clock = Stopwatch.StartNew();
     /// <summary>
-    /// 1 while the window is showing, -1 once Close2 has started the fade-out. It never goes back
+    /// 1 while the window is showing, -1 once FadeOut has started the fade-out. It never goes back
     /// to 1.
     /// </summary>
     private int opening = 1;
@@ -214,7 +214,7 @@ internal partial class Win : Form {
 
     private void Act(string a) {
         switch (a) {
-            case "quit": Close2(); break;
+            case "quit": FadeOut(); break;
             case "options": Go("options"); break;
             case "welcome": Go("welcome"); break;
             case "retry":
@@ -251,7 +251,7 @@ internal partial class Win : Form {
                     Process.Start(new ProcessStartInfo(Path.Combine(App.Dir, "Elsewild.exe"))
                         { WorkingDirectory = App.Dir, UseShellExecute = false });
                 } catch (Exception e) { App.Log("play: " + e.Message); }
-                Close2();
+                FadeOut();
                 break;
             case "removing":
                 Go("removing");
@@ -264,7 +264,7 @@ internal partial class Win : Form {
     /// Only starts the fade-out; Frame exits once open reaches 0. baseY is taken once, from where
     /// the window was dragged to, so a second call does not move the start point.
     /// </summary>
-    private void Close2() {
+    private void FadeOut() {
         if (opening == 1) baseY = Top;
         opening = -1;
     }
