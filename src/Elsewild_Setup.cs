@@ -144,7 +144,7 @@ namespace Elsewild
                 k.SetValue("DisplayName", App.Test ? "Elsewild (test)" : "Elsewild");
                 k.SetValue("DisplayVersion", m.version);
                 k.SetValue("Publisher", App.Publisher);
-                k.SetValue("DisplayIcon", Path.Combine(dir, "Elsewild.exe"));
+                k.SetValue("DisplayIcon", Path.Combine(dir, App.ExeName));
                 k.SetValue("InstallLocation", dir);
                 k.SetValue("URLInfoAbout", "https://game.example");
                 // through the copy, or uninstalling empties the folder the

@@ -111,11 +111,11 @@ internal partial class Win {
 
             // Keep the updater next to the game, so no installed copy is ever short one.
             string self = Application.ExecutablePath;
-            string cpy = Path.Combine(dir, "Elsewild Updater.exe");
+            string cpy = Path.Combine(dir, App.UpdaterName);
             // Copies only when the list does not ship the updater and this process is not already
             // running from that path, since copying a file onto itself fails. It goes through a
             // .part file and Swap.
-            if (!m.files.Any(f => f.p.Equals("Elsewild Updater.exe", StringComparison.OrdinalIgnoreCase))
+            if (!m.files.Any(f => f.p.Equals(App.UpdaterName, StringComparison.OrdinalIgnoreCase))
                 && !string.Equals(Path.GetFullPath(self), Path.GetFullPath(cpy), StringComparison.OrdinalIgnoreCase)) {
                 File.Copy(self, cpy + ".part", true);
                 Net.Swap(cpy + ".part", cpy);
@@ -215,7 +215,7 @@ internal partial class Win {
         // after an error.
         Thread.Sleep(err == null ? 900 : 2600);
         try {
-            Process.Start(new ProcessStartInfo(Path.Combine(dir, "Elsewild.exe"), App.Args)
+            Process.Start(new ProcessStartInfo(Path.Combine(dir, App.ExeName), App.Args)
                 { WorkingDirectory = dir, UseShellExecute = false });
         } catch (Exception e) { App.Log("restart: " + e.Message); }
         // FadeOut changes form state, so it runs on the UI thread.
@@ -244,7 +244,7 @@ internal partial class Win {
                     catch { Thread.Sleep(250); }
                 }
             }
-            foreach (var x in new[] { "installed.json", "Elsewild Updater.exe" })
+            foreach (var x in new[] { "installed.json", App.UpdaterName })
                 try { File.Delete(Path.Combine(dir, x)); } catch { }
             if (App.Test) try { Directory.Delete(Path.Combine(dir, "_test"), true); } catch { }
             // Longest paths first, so subfolders are emptied and removed before their parents.

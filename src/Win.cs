@@ -248,7 +248,7 @@ internal partial class Win : Form {
                 break;
             case "play":
                 try {
-                    Process.Start(new ProcessStartInfo(Path.Combine(App.Dir, "Elsewild.exe"))
+                    Process.Start(new ProcessStartInfo(Path.Combine(App.Dir, App.ExeName))
                         { WorkingDirectory = App.Dir, UseShellExecute = false });
                 } catch (Exception e) { App.Log("play: " + e.Message); }
                 FadeOut();
