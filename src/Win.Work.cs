@@ -58,9 +58,8 @@ internal partial class Win {
             doneB = 0;
             status = small ? "Getting the rest from updates.example" : "Installing Elsewild";
             foreach (var f in need) {
-                var f2 = f;
                 string dst = Under(dir, f.p);
-                Net.Fetch(f2, dst, delegate(long n) { Interlocked.Add(ref doneB, n); });
+                Net.Fetch(f, dst, delegate(long n) { Interlocked.Add(ref doneB, n); });
             }
         }
         // Files the new version dropped.
