@@ -377,7 +377,7 @@ namespace Elsewild
         {
             // Unknown characters count 4 px, as Txt draws them; the final -1 drops the gap after
             // the last glyph, and an empty string gives 0.
-            int w = 0; foreach (char ch in s) { int i = chars.IndexOf(ch); w += i < 0 ? 4 : adv[i]; }
+            int w = 0; foreach (char glyph in s) { int i = chars.IndexOf(glyph); w += i < 0 ? 4 : adv[i]; }
             return Math.Max(0, w - 1);
         }
 
